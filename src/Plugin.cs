@@ -38,8 +38,8 @@ namespace DebugTeleportNames
 
             var harmony = new Harmony(GUID);
             // Only these two classes are patched; each one declares its own targets.
-            harmony.PatchAll(typeof(AreaSwitchPatches));
-            harmony.PatchAll(typeof(ListColumns));
+            harmony.CreateClassProcessor(typeof(AreaSwitchPatches)).Patch();
+            harmony.CreateClassProcessor(typeof(ListColumns)).Patch();
             TestHarness.StartIfRequested(gameObject);
         }
     }

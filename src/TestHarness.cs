@@ -46,7 +46,7 @@ namespace DebugTeleportNames
                 return;
             }
 
-            new Harmony("altalix.debugteleportnames.test").PatchAll(typeof(TestHarness));
+            new Harmony("altalix.debugteleportnames.test").CreateClassProcessor(typeof(TestHarness)).Patch();
             TestHarness harness = host.AddComponent<TestHarness>();
             harness.survey = args.Contains("--dtn-survey") || args.Contains("--dtn-probe");
         }
@@ -890,7 +890,7 @@ namespace DebugTeleportNames
                 // written.
                 for (int i = 0; i <= 14; i++)
                 {
-                    if (LocalizationManager.Instance.TryGetLoc(key + i, ref loc))
+                    if (LocalizationManager.Instance.TryGetLoc(key + i, out loc))
                     {
                         sb.AppendLine($"  {key}{i} \"{loc}\"");
                     }
