@@ -51,7 +51,7 @@ namespace BepInEx.Configuration
 {
     public class ConfigFile
     {
-        // The values read from the file, by "section/key".
+        // Holds the values read from the file, by "section/key".
         private readonly Dictionary<string, string> m_values = new Dictionary<string, string>();
 
         // Reads "[Section]" headers and "Key = Value" lines; a missing file holds no values.

@@ -31,7 +31,7 @@ public class Area
     internal string Family;
     internal int SpawnPoints;
 
-    // The loc text of the name key, else the default name.
+    // Gives the loc text of the name key, else the default name.
     public string GetName()
     {
         string loc;
@@ -50,7 +50,7 @@ public class SmallDungeonName
     public string[] SpawnIndexLocKey;
 }
 
-// The world file: one line a record, its kind first, fields split by tabs.
+// Reads the world file: one record a line, its kind first and its fields split by tabs.
 internal static class World
 {
     private static List<string[]> s_lines;
@@ -134,7 +134,7 @@ public class AreaManager : MonoBehaviour
 
     public Area GetArea(AreaEnum _area) => Areas.FirstOrDefault(a => a.ID == (int)_area);
 
-    // The text of the spawn's name key, where the area has one, else the area's name.
+    // Gives the text of the spawn's name key, where the area has one, else the area's name.
     public string GetAreaName(AreaEnum _area, int _spawnPoint)
     {
         Area area = GetArea(_area);
@@ -169,7 +169,7 @@ public class LocalizationManager : MonoBehaviour
         return _key != null && m_texts.TryGetValue(_key, out _loc);
     }
 
-    // The text of the key, or the key itself when it has none.
+    // Gives the text of the key, or the key itself when it has none.
     public string GetLoc(string _key)
     {
         string loc;
@@ -224,7 +224,7 @@ public class Character : MonoBehaviour
     public CharacterStats Stats;
     public CharacterUI CharacterUI;
 
-    // The loc text of the name key, else the object's name.
+    // Gives the loc text of the name key, else the object's name.
     public string Name
     {
         get
@@ -271,7 +271,7 @@ public class DeveloperToolManager : MonoBehaviour
 
 public class DT_CharacterCheats : MonoBehaviour
 {
-    // Where the dropdowns stand, from the upper left of the screen, and their size.
+    // These place the dropdowns from the upper left of the screen and size them.
     private const float DropdownLeft = 200f, DropdownTop = 60f, DropdownStep = 40f;
     private static readonly Vector2 DropdownSize = new Vector2(300f, 30f);
 
@@ -288,7 +288,7 @@ public class DT_CharacterCheats : MonoBehaviour
         InitAreaSwitches();
     }
 
-    // One list per family and a last one for the rest, each with the build's scenes that have an
+    // Makes one list per family and a last one for the rest, each with the build's scenes that have an
     // area, but the standalone tutorial and the areas whose DLC is not installed; one dropdown a
     // list, with an empty option 0 and then the areas' names.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -327,7 +327,7 @@ public class DT_CharacterCheats : MonoBehaviour
         PlaceDropdowns();
     }
 
-    // From the top of the screen as it is now.
+    // Places the dropdowns from the top of the screen as it is now.
     private void PlaceDropdowns()
     {
         for (int f = 0; m_ddFamilies != null && f < m_ddFamilies.Length; f++)
@@ -336,7 +336,8 @@ public class DT_CharacterCheats : MonoBehaviour
 
     public void OnSceneFamilyClicked(int _index) => m_lastSelectedAreaFamilyIndex = _index;
 
-    // The game's own switch: the scene of that option of the family last clicked, at spawn 0.
+    // Runs the game's own switch: it loads the scene of that option of the family last clicked,
+    // at spawn 0.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnAreaSwitch(int _index)
     {

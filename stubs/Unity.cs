@@ -51,7 +51,7 @@ namespace UnityEngine
 
     public sealed class GameObject : Object
     {
-        // Every live object, for scene unloading and Resources.FindObjectsOfTypeAll.
+        // Holds every live object, for scene unloading and Resources.FindObjectsOfTypeAll.
         internal static readonly List<GameObject> s_all = new List<GameObject>();
         internal readonly List<Component> m_components = new List<Component>();
         internal string m_scene = SceneManagement.SceneManager.s_active;
@@ -135,7 +135,7 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
 
-        // This object first, then its parents.
+        // Searches this object first, then its parents.
         public T GetComponentInParent<T>()
         {
             for (Transform t = transform; t != null; t = t.parent)
@@ -149,7 +149,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) =>
             GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
-        // This object first, then its children depth first; inactive objects only when asked.
+        // Searches this object first, then its children depth first; inactive objects only when asked.
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var found = new List<T>();
@@ -183,7 +183,7 @@ namespace UnityEngine
         private Transform m_parent;
         private readonly List<Transform> m_children = new List<Transform>();
 
-        // The position relative to the parent's; there is no rotation and no scale.
+        // Holds the position relative to the parent's; there is no rotation and no scale.
         public Vector3 localPosition { get; set; }
 
         public Transform parent { get => m_parent; set => SetParent(value); }
@@ -242,7 +242,7 @@ namespace UnityEngine
         public void SetSizeWithCurrentAnchors(Axis axis, float size) =>
             sizeDelta = axis == Axis.Horizontal ? new Vector2(size, sizeDelta.y) : new Vector2(sizeDelta.x, size);
 
-        // Lower left, upper left, upper right, lower right.
+        // Gives the corners lower left, upper left, upper right, lower right.
         public void GetWorldCorners(Vector3[] corners)
         {
             Rect r = rect;
@@ -387,13 +387,13 @@ namespace UnityEngine
         public bool interactable = true;
     }
 
-    // Not reached: with isBatchMode true nothing is drawn, so there is no screen to capture.
+    // This is not reached: with isBatchMode true nothing is drawn, so there is no screen to capture.
     public class Texture2D : Object
     {
         public byte[] EncodeToPNG() => throw new NotSupportedException("the stand-in has no renderer");
     }
 
-    // Not reached, as Texture2D.EncodeToPNG.
+    // This is not reached either, as Texture2D.EncodeToPNG.
     public static class ScreenCapture
     {
         public static Texture2D CaptureScreenshotAsTexture() => throw new NotSupportedException("the stand-in has no renderer");
@@ -401,7 +401,7 @@ namespace UnityEngine
 
     public static class Resources
     {
-        // Live objects and components, inactive ones too.
+        // Finds live objects and components, inactive ones too.
         public static T[] FindObjectsOfTypeAll<T>() where T : Object =>
             GameObject.s_all.Cast<Object>().Concat(GameObject.s_all.SelectMany(g => g.m_components)).OfType<T>().ToArray();
     }
@@ -442,7 +442,7 @@ namespace UnityEngine
         private static readonly List<KeyValuePair<MonoBehaviour, Stack<IEnumerator>>> s_routines =
             new List<KeyValuePair<MonoBehaviour, Stack<IEnumerator>>>();
 
-        // Whether any coroutine is still running.
+        // Tells whether any coroutine is still running.
         public static bool Busy => s_routines.Count > 0;
 
         public static void Step()

@@ -55,7 +55,7 @@ namespace UnityEngine.UI
 
         public class DropdownEvent : UnityEvent<int> { }
 
-        // The height of a row in the opened list.
+        // This is the height of a row in the opened list.
         private const float RowHeight = 36f;
 
         private int m_value;

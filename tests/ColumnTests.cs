@@ -6,8 +6,8 @@ using Xunit;
 
 public class ColumnTests : GameTest
 {
-    /// <summary>Opens a dropdown's list and gives its rows' world corners, and whether each
-    /// lies on the screen.</summary>
+    /// <summary>Opens a dropdown's list and gives the world corners of its rows, and the
+    /// list.</summary>
     private static (Vector3[][] rows, RectTransform list) Open(Dropdown dropdown)
     {
         dropdown.Show();
