@@ -288,7 +288,6 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -364,7 +363,7 @@ namespace UnityEngine
         public static bool isBatchMode => true;
     }
 
-    public enum KeyCode { None, LeftControl, F12 }
+    public enum KeyCode { LeftControl, F12 }
 
     public enum TextAnchor { UpperLeft }
 

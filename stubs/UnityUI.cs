@@ -146,13 +146,13 @@ namespace UnityEngine.UI
         public float spacing;
     }
 
-    // The stand-in lays a grid out from the upper left, column by column, in constraintCount
-    // columns, whatever its corner, axis and constraint say.
+    // The stand-in lays a grid out only as the plug-in sets it: from the upper left, column by
+    // column, in constraintCount columns.
     public class GridLayoutGroup : LayoutGroup
     {
         public enum Corner { UpperLeft }
-        public enum Axis { Horizontal, Vertical }
-        public enum Constraint { Flexible, FixedColumnCount }
+        public enum Axis { Vertical }
+        public enum Constraint { FixedColumnCount }
 
         public Vector2 cellSize;
         public Vector2 spacing;
