@@ -66,6 +66,22 @@ public static class Host
     public static Dropdown[] Dropdowns(DT_CharacterCheats panel) =>
         Traverse.Create(panel).Field("m_ddFamilies").GetValue<Dropdown[]>();
 
+    // Opens a dropdown's list and gives the world corners of its rows.
+    public static Vector3[][] OpenRows(Dropdown dropdown)
+    {
+        dropdown.Show();
+        return dropdown.transform.Find("Dropdown List").GetComponentsInChildren<Toggle>().Select(r =>
+        {
+            var corners = new Vector3[4];
+            ((RectTransform)r.transform).GetWorldCorners(corners);
+            return corners;
+        }).ToArray();
+    }
+
+    // Tells whether no corner lies more than half a pixel outside the screen.
+    public static bool OnScreen(Vector3[] corners) =>
+        corners.All(c => c.x >= -0.5f && c.y >= -0.5f && c.x <= Screen.width + 0.5f && c.y <= Screen.height + 0.5f);
+
     private static void Main()
     {
         Start();
@@ -111,16 +127,9 @@ public static class Host
     private static void Open(int family)
     {
         Dropdown dropdown = Dropdowns(OpenPanel(family))[family];
-        dropdown.Show();
-        Vector3[][] rows = dropdown.transform.Find("Dropdown List").GetComponentsInChildren<Toggle>().Select(r =>
-        {
-            var corners = new Vector3[4];
-            ((RectTransform)r.transform).GetWorldCorners(corners);
-            return corners;
-        }).ToArray();
+        Vector3[][] rows = OpenRows(dropdown);
         int columns = rows.Select(corners => corners[0].x).Distinct().Count();
-        int off = rows.Count(corners =>
-            corners.Any(c => c.x < -0.5f || c.y < -0.5f || c.x > Screen.width + 0.5f || c.y > Screen.height + 0.5f));
+        int off = rows.Count(corners => !OnScreen(corners));
         Console.WriteLine($"{rows.Length} rows in {columns} columns, {off} off screen");
         dropdown.Hide();
     }

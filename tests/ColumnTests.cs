@@ -8,21 +8,10 @@ public class ColumnTests : GameTest
 {
     /// <summary>Opens a dropdown's list and gives the world corners of its rows, and the
     /// list.</summary>
-    private static (Vector3[][] rows, RectTransform list) Open(Dropdown dropdown)
-    {
-        dropdown.Show();
-        var list = (RectTransform)dropdown.transform.Find("Dropdown List");
-        var rows = list.GetComponentsInChildren<Toggle>().Select(t =>
-        {
-            var corners = new Vector3[4];
-            ((RectTransform)t.transform).GetWorldCorners(corners);
-            return corners;
-        }).ToArray();
-        return (rows, list);
-    }
+    private static (Vector3[][] rows, RectTransform list) Open(Dropdown dropdown) =>
+        (Host.OpenRows(dropdown), (RectTransform)dropdown.transform.Find("Dropdown List"));
 
-    private static bool OnScreen(Vector3[] corners) =>
-        corners.All(c => c.x >= -0.5f && c.y >= -0.5f && c.x <= Screen.width + 0.5f && c.y <= Screen.height + 0.5f);
+    private static bool OnScreen(Vector3[] corners) => Host.OnScreen(corners);
 
     [Fact]
     public void AListRunningOffTheScreenOpensInColumnsOnTheScreen()
