@@ -73,15 +73,15 @@ namespace DebugTeleportNames
                 .Cast<RectTransform>().ToList();
             if (group == null || items.Count == 0) return;
 
-            float geometric = list.lossyScale.y;
+            float scale = list.lossyScale.y;
             Rect buttonBox = WorldRect(button);
-            float roomAbove = buttonBox.yMax - visible.yMin;
-            float roomBelow = visible.yMax - buttonBox.yMin;
+            float roomBelow = buttonBox.yMax - visible.yMin;
+            float roomAbove = visible.yMax - buttonBox.yMin;
             // The side with more room wins; on a tie the list goes below.
-            bool below = roomAbove >= roomBelow;
+            bool below = roomBelow >= roomAbove;
             // Converted from screen pixels to the list's own units, so it can be compared with
             // rect sizes and padding.
-            float room = Mathf.Max(roomAbove, roomBelow) / geometric;
+            float room = Mathf.Max(roomAbove, roomBelow) / scale;
 
             var padding = group.padding;
             float spacing = group.spacing;
@@ -92,14 +92,14 @@ namespace DebugTeleportNames
             // At least one row, even when the room is smaller than a single pitch.
             int rows = Mathf.Max(1, Mathf.FloorToInt((room - padding.vertical + spacing) / pitch));
             // For example, 25 items with at most 10 rows per column give 3 columns.
-            int who = Mathf.CeilToInt((float)items.Count / rows);
+            int columns = Mathf.CeilToInt((float)items.Count / rows);
             LastLayout = $"{items.Count} items, pitch {pitch:F1}, padding {padding.vertical}, " +
                          $"spacing {spacing}, " +
-                         $"room {room:F0} {(below ? "below" : "above")}, {rows} rows max -> {who} columns";
+                         $"room {room:F0} {(below ? "below" : "above")}, {rows} rows max -> {columns} columns";
             Plugin.Log.LogDebug("Area list: " + LastLayout);
 
             // A single column keeps the game's own layout.
-            if (who > 1)
+            if (columns > 1)
             {
                 // Removed at once rather than at frame end, so it does not keep laying out the
                 // children next to the grid.
@@ -115,14 +115,14 @@ namespace DebugTeleportNames
                 grid.startAxis = GridLayoutGroup.Axis.Vertical;
                 grid.childAlignment = TextAnchor.UpperLeft;
                 grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
-                grid.constraintCount = who;
+                grid.constraintCount = columns;
 
                 // Rows are rebalanced over the columns. For example, 25 items in 3 columns use 9
                 // rows, not 10.
-                int rowsUsed = Mathf.CeilToInt((float)items.Count / who);
+                int rowsUsed = Mathf.CeilToInt((float)items.Count / columns);
                 // Padding plus rows times pitch, minus the spacing that has no row after it.
-                float first = padding.vertical + rowsUsed * pitch - spacing;
-                list.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, first);
+                float height = padding.vertical + rowsUsed * pitch - spacing;
+                list.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height);
                 LayoutRebuilder.ForceRebuildLayoutImmediate(list);
             }
 
