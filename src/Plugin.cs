@@ -165,9 +165,9 @@ namespace DebugTeleportNames
                 if (lists[f] == null || dropdown == null) continue;
                 // Option count while showing the list built last time; -1 never matches a real
                 // count.
-                int paid = old != null && old[f] != null ? old[f].Count + 1 : -1;
+                int oldCount = old != null && old[f] != null ? old[f].Count + 1 : -1;
                 if (dropdown.options.Count != lists[f].Count + 1
-                    && dropdown.options.Count != paid) continue; // options match neither list
+                    && dropdown.options.Count != oldCount) continue; // options match neither list
 
                 try
                 {
