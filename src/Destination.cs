@@ -254,15 +254,15 @@ namespace DebugTeleportNames
         /// </summary>
         private static string Qualifier(string scene, string name)
         {
-            string area = AreaManager.Instance.GetAreaFromSceneName(scene)?.DefaultName?.Trim();
-            if (string.IsNullOrEmpty(area)
-                || string.Equals(area, name, StringComparison.OrdinalIgnoreCase))
+            string defaultName = AreaManager.Instance.GetAreaFromSceneName(scene)?.DefaultName?.Trim();
+            if (string.IsNullOrEmpty(defaultName)
+                || string.Equals(defaultName, name, StringComparison.OrdinalIgnoreCase))
                 return null;
             // Example: shared name "Ghost Pass" and default "Ghost Pass East" give the qualifier
             // "East".
-            return area.StartsWith(name + " ", StringComparison.OrdinalIgnoreCase)
-                ? area.Substring(name.Length + 1)
-                : area;
+            return defaultName.StartsWith(name + " ", StringComparison.OrdinalIgnoreCase)
+                ? defaultName.Substring(name.Length + 1)
+                : defaultName;
         }
 
         /// <summary>
