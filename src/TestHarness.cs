@@ -211,12 +211,12 @@ namespace DebugTeleportNames
                 {
                     // Without --dtn-test-all only a fixed handful of destinations is tried; with
                     // it, every destination whose spawn is not 0.
-                    bool one = full ? d.Spawn != 0 : d.Label.EndsWith("Immaculate Dreamer") || d.Label.EndsWith("Elite Boozu")
+                    bool tried = full ? d.Spawn != 0 : d.Label.EndsWith("Immaculate Dreamer") || d.Label.EndsWith("Elite Boozu")
                         || (d.Scene == "EmercarDungeonsSmall" && d.Spawn == 9)
                         || (d.Scene == "CalderaDungeonsSmall" && d.Spawn == 11)
                         || (d.Scene == "Chersonese_Dungeon3" || d.Label.EndsWith("Grandmother"))
                         || d.Scene == "Caldera_Dungeon10";
-                    if (one)
+                    if (tried)
                     {
                         probes.Add((f, d.Label));
                     }
@@ -278,8 +278,8 @@ namespace DebugTeleportNames
             {
                 dropdown.Show();      // this entry is chosen with a click on the opened list
                 yield return WaitRealtime(1f);
-                Transform l = dropdown.transform.Find("Dropdown List");
-                Toggle click = l == null ? null : l.GetComponentsInChildren<Toggle>().FirstOrDefault(t => t.GetComponentInChildren<Text>()?.text == label);
+                Transform list = dropdown.transform.Find("Dropdown List");
+                Toggle click = list == null ? null : list.GetComponentsInChildren<Toggle>().FirstOrDefault(t => t.GetComponentInChildren<Text>()?.text == label);
                 if (click == null)
                 {
                     fail($"\"{label}\": no list entry to click");
@@ -435,27 +435,27 @@ namespace DebugTeleportNames
 
                 for (int i = 0; i < destinations.Count; i++)
                 {
-                    Destination d2 = destinations[i];
-                    Destination after = i > 0 ? destinations[i - 1] : null;
-                    Log($"  {i + 1,2} {d2.Kind,-7} {d2.Label}  <- {d2.Scene} #{d2.Spawn}");
-                    if (dropdown.options[i + 1].text != d2.Label)
+                    Destination dest = destinations[i];
+                    Destination previous = i > 0 ? destinations[i - 1] : null;
+                    Log($"  {i + 1,2} {dest.Kind,-7} {dest.Label}  <- {dest.Scene} #{dest.Spawn}");
+                    if (dropdown.options[i + 1].text != dest.Label)
                     {
-                        return $"list {family}: option {i + 1} \"{dropdown.options[i + 1].text}\" is not \"{d2.Label}\"";
+                        return $"list {family}: option {i + 1} \"{dropdown.options[i + 1].text}\" is not \"{dest.Label}\"";
                     }
 
                     // Destinations are ordered by Kind, so a later entry's Kind must never be
                     // lower than the one before it.
-                    if (after != null && after.Kind > d2.Kind)
+                    if (previous != null && previous.Kind > dest.Kind)
                     {
-                        return $"list {family}: {after.Kind} \"{after.Label}\" before {d2.Kind} \"{d2.Label}\"";
+                        return $"list {family}: {previous.Kind} \"{previous.Label}\" before {dest.Kind} \"{dest.Label}\"";
                     }
 
                     // Within one Kind the labels are in ascending order under the current culture,
                     // ignoring case, but only when SortByName is on.
-                    if (Plugin.SortByName.Value && after != null && after.Kind == d2.Kind
-                        && string.Compare(after.Label, d2.Label, StringComparison.CurrentCultureIgnoreCase) > 0)
+                    if (Plugin.SortByName.Value && previous != null && previous.Kind == dest.Kind
+                        && string.Compare(previous.Label, dest.Label, StringComparison.CurrentCultureIgnoreCase) > 0)
                     {
-                        return "list " + family + ": \"" + after.Label + "\" listed before \"" + d2.Label + "\"";
+                        return "list " + family + ": \"" + previous.Label + "\" listed before \"" + dest.Label + "\"";
                     }
                 }
 
