@@ -11,15 +11,13 @@ public class ColumnTests : GameTest
     private static (Vector3[][] rows, RectTransform list) Open(Dropdown dropdown) =>
         (Host.OpenRows(dropdown), (RectTransform)dropdown.transform.Find("Dropdown List"));
 
-    private static bool OnScreen(Vector3[] corners) => Host.OnScreen(corners);
-
     [Fact]
     public void AListRunningOffTheScreenOpensInColumnsOnTheScreen()
     {
         var (rows, list) = Open(Host.Dropdowns(Host.OpenPanel(5))[5]);
         Assert.Equal(23, rows.Length);
         Assert.Equal(2, rows.Select(c => c[0].x).Distinct().Count());
-        Assert.All(rows, c => Assert.True(OnScreen(c)));
+        Assert.All(rows, c => Assert.True(Host.OnScreen(c)));
         Assert.NotNull(list.GetComponent<GridLayoutGroup>());
     }
 
@@ -31,7 +29,7 @@ public class ColumnTests : GameTest
         var corners = new Vector3[4];
         ((RectTransform)sirocco.transform).GetWorldCorners(corners);
         var (rows, list) = Open(sirocco);
-        Assert.All(rows, c => Assert.True(OnScreen(c)));
+        Assert.All(rows, c => Assert.True(Host.OnScreen(c)));
         Assert.Equal(corners[0].y, rows.Min(c => c[0].y) - list.GetComponent<GridLayoutGroup>().padding.bottom, 1);
     }
 
@@ -58,6 +56,6 @@ public class ColumnTests : GameTest
         var (rows, list) = Open(dropdown);
         Assert.Single(rows.Select(c => c[0].x).Distinct());
         Assert.NotNull(list.GetComponent<VerticalLayoutGroup>());
-        Assert.Contains(rows, c => !OnScreen(c));
+        Assert.Contains(rows, c => !Host.OnScreen(c));
     }
 }
